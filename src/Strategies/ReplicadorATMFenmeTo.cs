@@ -128,6 +128,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             }
             catch (Exception ex)
             {
+                Print("Erro ao iniciar o servidor na porta " + Port + ": " + ex.Message);
             }
         }
 
@@ -153,9 +154,12 @@ namespace NinjaTrader.NinjaScript.Strategies
         {
             using (client)
             using (NetworkStream ns = client.GetStream())
+            using (CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(token))
+            using (timeout.Token.Register(client.Close))
             {
                 ns.ReadTimeout = 3000;
                 ns.WriteTimeout = 3000;
+                timeout.CancelAfter(ns.ReadTimeout);
 
                 string requestLine = await ReadLineAsync(ns, token).ConfigureAwait(false);
                 if (string.IsNullOrEmpty(requestLine)) return;
@@ -260,7 +264,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                             {
                                 AtmStrategyClose(atmId);
                             }
-                            catch (Exception ex) { }
+                            catch (Exception ex) { Print("Erro ao fechar a ATM " + atmId + ": " + ex.Message); }
                         }
                         activeAtmIds.Clear();
 
@@ -278,6 +282,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             }
             catch (Exception ex)
             {
+                Print("Erro ao processar o sinal: " + ex.Message);
             }
         }
 
