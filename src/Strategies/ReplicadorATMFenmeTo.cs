@@ -237,10 +237,8 @@ namespace NinjaTrader.NinjaScript.Strategies
                         string atmId = Guid.NewGuid().ToString(); 
                         activeAtmIds.Add(atmId);
 
-                        unchecked {
-                            AtmStrategyCreate(OrderAction.Buy, OrderType.Market, 0, 0, TimeInForce.Day, currentOrderId, "HFT", atmId, (atmCallbackErrorCode, atmCallbackId) => {
-                            });
-                        }
+                        AtmStrategyCreate(OrderAction.Buy, OrderType.Market, 0, 0, TimeInForce.Day, currentOrderId, "HFT", atmId, (atmCallbackErrorCode, atmCallbackId) => {
+                        });
                         Print("Compra executada");
                     }
                     else if (valor == 2)
@@ -250,10 +248,8 @@ namespace NinjaTrader.NinjaScript.Strategies
                         string atmId = Guid.NewGuid().ToString(); 
                         activeAtmIds.Add(atmId);
 
-                        unchecked {
-                            AtmStrategyCreate(OrderAction.Sell, OrderType.Market, 0, 0, TimeInForce.Day, currentOrderId, "HFT", atmId, (atmCallbackErrorCode, atmCallbackId) => {
-                            });
-                        }
+                        AtmStrategyCreate(OrderAction.Sell, OrderType.Market, 0, 0, TimeInForce.Day, currentOrderId, "HFT", atmId, (atmCallbackErrorCode, atmCallbackId) => {
+                        });
                         Print("Venda executada");
                     }
                     else if (valor == 3)
