@@ -296,9 +296,8 @@ namespace NinjaTrader.NinjaScript.Strategies
                     int r = await ns.ReadAsync(one, 0, 1).ConfigureAwait(false);
                     if (r <= 0) break;
 
-                    int b = one[0];
-                    if (b == '\n') break;
-                    if (b == '\r') continue;
+                    if (one[0] == '\n') break;
+                    if (one[0] == '\r') continue;
 
                     ms.WriteByte(one[0]);
                 }
